@@ -88,6 +88,7 @@ namespace Microsoft.Applications.Telemetry.Logging
         internal static readonly SemanticContext SemanticContext = new SemanticContext();
         internal static readonly MetricsAggregatorBuilder MetricsAggregatorBuilder = new MetricsAggregatorBuilder();
 
+        /// <summary>The thread's context values and PII kinds.</summary>
         [ThreadStatic]
         internal static Record Context;
 
