@@ -45,8 +45,9 @@ namespace System.Diagnostics
                 case @"Processor(_Total)\% Processor Time":
                     var times = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(8).Select(long.Parse).ToArray();
                     var spent = times.Zip(lastTimes, (now, last) => now - last).ToArray();
+                    var total = spent.Sum();
                     lastTimes = times;
-                    return spent.Sum() == 0 ? 0 : 100f * (spent.Sum() - spent[3] - spent[4]) / spent.Sum();
+                    return total == 0 ? 0 : 100f * (total - spent[3] - spent[4]) / total;
                 case @"Memory()\Available MBytes":
                     return long.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemAvailable:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) / 1024f;
                 case @"Process(_Total)\Private Bytes":
