@@ -101,7 +101,7 @@ namespace Microsoft.Applications.Telemetry.Logging
         {
             Preconditions.IsTrue(key != null && key.Any(char.IsAsciiLetterOrDigit), "key");
             Preconditions.IsTrue(!(value is string text) || text.Length == 0 || text.Any(char.IsAsciiLetterOrDigit), "value");
-            Context = Context ?? new Record();
+            Context ??= new Record();
             Context.Properties[key.Trim()] = value;
             Context.PiiKinds[key.Trim()] = piiKind;
         }

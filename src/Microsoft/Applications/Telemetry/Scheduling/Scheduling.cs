@@ -27,8 +27,8 @@ namespace Microsoft.Applications.Telemetry.Scheduling
                 return;
             }
 
-            record.TenantToken = record.TenantToken ?? Settings.TenantToken;
-            record.Source = record.Source ?? Settings.Source;
+            record.TenantToken ??= Settings.TenantToken;
+            record.Source ??= Settings.Source;
             queue.Enqueue(record);
         }
 
