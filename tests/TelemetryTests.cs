@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Microsoft.Applications.Telemetry.Tests
 {
-    /// <summary>Runs the jobs against a collector on 127.0.0.1 that keeps "type token source properties extension PII kinds".</summary>
+    /// <summary>Runs the jobs against an in-test collector.</summary>
     public sealed class TelemetryTests : IDisposable
     {
         private readonly HttpListener collector = new HttpListener();
@@ -143,6 +143,7 @@ namespace Microsoft.Applications.Telemetry.Tests
             LogManager.Initialize("T", configuration);
             Thread.Sleep(500);
             LogManager.FlushAndTearDown();
+            Assert.Null(ServerTelemetryManager.BeaconSystemListener);
             Assert.Matches(@"^Beacon T \\Processor\(_Total\)\\% Processor Time=[\d.]+ \\Memory\\Available MBytes=[1-9].* \\Process\(_Total\)\\Private Bytes=[1-9].* \\TelemetryManager\(StaticInstance\)\\Records Sent=0$", received[0]);
             Assert.Equal(received.Count, new PerformanceCounter("TelemetryManager", "Records Sent", "StaticInstance").NextValue());
         }

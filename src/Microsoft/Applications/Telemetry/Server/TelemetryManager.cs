@@ -272,6 +272,8 @@ namespace Microsoft.Applications.Telemetry.Server
 
         public static void FlushAndDispose(BehaviorAfterDispose behaviorAfterDispose = BehaviorAfterDispose.Uninitialize)
         {
+            BeaconSystemListener?.Dispose();
+            BeaconSystemListener = null;
             StaticTelemetryManager.FlushAndDispose(behaviorAfterDispose);
         }
 
