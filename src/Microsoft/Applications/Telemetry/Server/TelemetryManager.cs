@@ -73,9 +73,7 @@ namespace Microsoft.Applications.Telemetry.Server
 
             // The builder is made only after every default above is filled in, so the initialized
             // settings include the token and the authentication settings.
-            var builder = configuration.GetTMBuilderFromConfig();
-
-            ServerTelemetryManager.AdvancedInitialize(builder);
+            ServerTelemetryManager.AdvancedInitialize(configuration.GetTMBuilderFromConfig());
 
             // The returned logger has no override token or source, so it logs with the token held
             // in the initialized settings.
@@ -317,8 +315,7 @@ namespace Microsoft.Applications.Telemetry.Server
         /// </summary>
         internal static Dictionary<string, string> PrepareAutoIdentifiers(Dictionary<string, string> additionalIdentifiers)
         {
-            var identifiers = LibraryInfo.ToIdentifiers();
-            return TelemetryManagerSettingsBuilder.MergeWithReservedIdentifiers(identifiers, additionalIdentifiers);
+            return TelemetryManagerSettingsBuilder.MergeWithReservedIdentifiers(LibraryInfo.ToIdentifiers(), additionalIdentifiers);
         }
 
         internal static void SetupBeacons()
@@ -385,13 +382,12 @@ namespace Microsoft.Applications.Telemetry.Server
         /// </summary>
         static TelemetryManagerSettingsBuilder CreateSettingsBuilder(string tenantToken, Uri collectorUri)
         {
-            var builder = new TelemetryManagerSettingsBuilder(
+            return new TelemetryManagerSettingsBuilder(
                 "Ast_Trace_Source", 
                 tenantToken,
                 ServerTelemetryManager.GetDefaultAuthenticationSettings(), 
                 collectorUri,
                 ServerTelemetryManager.PrepareAutoIdentifiers(null));
-            return builder;
         }
     }
 }
